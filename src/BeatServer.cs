@@ -35,10 +35,11 @@ internal sealed class BeatServer : IDisposable {
             HttpListenerContext context = listener.EndGetContext(result);
             // The next request is awaited before this one is answered, so a slow answer holds up no other.
             listener.BeginGetContext(Serve, null);
+            HttpListenerRequest request = context.Request;
             HttpListenerResponse response = context.Response;
-            string name = context.Request.Url.AbsolutePath == "/" ? "index.html" : context.Request.Url.AbsolutePath.Substring(1);
-            if (name == "save.json" && context.Request.HttpMethod == "PUT") {
-                using (FileStream save = File.Create(savePath)) context.Request.InputStream.CopyTo(save);
+            string name = request.Url.AbsolutePath == "/" ? "index.html" : request.Url.AbsolutePath.Substring(1);
+            if (name == "save.json" && request.HttpMethod == "PUT") {
+                using (FileStream save = File.Create(savePath)) request.InputStream.CopyTo(save);
             } else {
                 Stream body = name != "save.json" ? typeof(BeatServer).Assembly.GetManifestResourceStream(name) : File.Exists(savePath) ? File.OpenRead(savePath) : null;
                 if (body == null) {
