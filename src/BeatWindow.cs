@@ -54,7 +54,7 @@ internal sealed class BeatWindow : ApplicationContext {
         menu.Items.Add("退出 BEAT.exe", null, delegate { ExitThread(); });
         tray.ContextMenuStrip = menu;
         tray.DoubleClick += delegate { Open(dataDirectory); };
-        Open(dataDirectory);
+        try { Open(dataDirectory); } catch { tray.Dispose(); throw; }
         poll = new Timer();
         poll.Interval = 1500;
         poll.Tick += delegate {
