@@ -70,9 +70,9 @@ internal sealed class BeatWindow : ApplicationContext {
     private void Open(string dataDirectory) {
         // Reopening from the tray brings up no second app window while one is already showing.
         if (HasGameWindow()) return;
-        string edge = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFilesX86), "Microsoft\\Edge\\Application\\msedge.exe");
+        string edge = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), "Microsoft\\Edge\\Application\\msedge.exe");
         if (!File.Exists(edge)) {
-            edge = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFiles), "Microsoft\\Edge\\Application\\msedge.exe");
+            edge = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "Microsoft\\Edge\\Application\\msedge.exe");
         }
         if (!File.Exists(edge)) throw new FileNotFoundException("Windows 本地版需要 Microsoft Edge。请安装 Edge，或使用 HTML 版。 ");
         // A separate user-data-dir gives the app window its own Edge profile under the data

@@ -7,7 +7,7 @@ internal static class Program {
     [STAThread]
     private static void Main(string[] args) {
         try {
-            string data = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "BEAT-exe");
+            string data = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BEAT-exe");
             int port = 0;
             bool serverOnly = false;
             foreach (string arg in args) {
