@@ -43,8 +43,8 @@ internal sealed class BeatWindow : ApplicationContext {
         }, IntPtr.Zero);
         return found;
     }
-    public BeatWindow(BeatServer s, string dataDirectory) {
-        server = s;
+    public BeatWindow(BeatServer server, string dataDirectory) {
+        this.server = server;
         tray = new NotifyIcon();
         tray.Icon = System.Drawing.SystemIcons.Application;
         tray.Text = "节拍失控！BEAT.exe";
